@@ -238,7 +238,7 @@ namespace SOLNOTEC.Devices {
             setConnected(false);
             // The owner is notified here because this runs from the timer rather than from an
             // update call that returns a changed flag.
-            Owner.raiseChanged((SOLNOTECBaseDevice)this);
+            Owner.notifyUpdate((SOLNOTECBaseDevice)this);
         }
         internal void setConnected(Boolean value) {
             if (value != isOn) onConsole?.Invoke(String.Format("[UnifiClient] {0} on={1}", MAC, value));
@@ -539,7 +539,7 @@ namespace SOLNOTEC.Devices {
 
         public Boolean restart(Boolean hard = false) {
             onConsole?.Invoke(String.Format("[UnifiDevice] restart {0} hard={1}", MAC, hard));
-            return Owner.restartDevice(this, hard);
+            return Owner.restartDevice(this, !hard);
         }
 
         public Boolean locate(Boolean on) {
@@ -750,12 +750,12 @@ namespace SOLNOTEC.Devices {
         public override void setClose() {
             onConsole?.Invoke(String.Format("[UnifiOutlet] setClose {0}:{1}", Device.MAC, Index));
             // Close asks the owner to power the port on, with true as the power flag.
-            Device.Owner.setPortPower(this, true);
+            Device.Owner.setOutletPower(this, true);
         }
         public override void setOpen() {
             onConsole?.Invoke(String.Format("[UnifiOutlet] setOpen {0}:{1}", Device.MAC, Index));
             // Open asks the owner to power the port off, with false as the power flag.
-            Device.Owner.setPortPower(this, false);
+            Device.Owner.setOutletPower(this, false);
         }
         public void setToggle() {
             onConsole?.Invoke(String.Format("[UnifiOutlet] setToggle {0}:{1}", Device.MAC, Index));

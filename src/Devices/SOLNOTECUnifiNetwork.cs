@@ -453,13 +453,13 @@ namespace SOLNOTEC.Devices
             mReconnectWait = 0;
             isOnline = false;
 
-            // Cached devices are kept across unlink; only each client's state is reset with wk,
+            // Cached devices are kept across unlink; only each client's state is reset with cancelAwayTimer,
             // and the API-key fetch tracking is cleared.
             lock (mhwStore)
             {
                 foreach (UnifiClient client in mClients.Values)
                 {
-                    client.wk();
+                    client.cancelAwayTimer();
                 }
 
                 mDetailsFetched.Clear();
@@ -645,12 +645,12 @@ namespace SOLNOTEC.Devices
                 return;
             }
 
-            bool updated = client.cuc(c);
+            bool updated = client.updateFromStat(c);
 
-            // wh() is applied only on live station data; user:sync entries do not trigger it.
+            // markConnected() is applied only on live station data; user:sync entries do not trigger it.
             if (bCreate)
             {
-                updated |= client.wh();
+                updated |= client.markConnected();
             }
 
             applyClient(client, isNew, updated);
@@ -687,7 +687,7 @@ namespace SOLNOTEC.Devices
                 }
             }
 
-            if (access.wm())
+            if (access.refresh())
             {
                 this.onUpdate?.Invoke(access);
             }
@@ -715,9 +715,9 @@ namespace SOLNOTEC.Devices
 
             // Keep the client device's own state honest.
             UnifiClient client = getClient(mac);
-            // The cached client is changed only after the controller accepts the command. cub
+            // The cached client is changed only after the controller accepts the command. updateBlocked
             // returns true only when the state actually changes.
-            if (ok && (client != null) && client.cub(block))
+            if (ok && (client != null) && client.updateBlocked(block))
             {
                 applyClient(client, false, true);
             }
@@ -757,7 +757,7 @@ namespace SOLNOTEC.Devices
                 return;
             }
 
-            bool updated = device.cuf(d);
+            bool updated = device.updateFromStat(d);
 
             if (isNew)
             {
@@ -786,12 +786,12 @@ namespace SOLNOTEC.Devices
             List<JObject> ports = UnifiJson.getArray(device.Raw, "port_table")
                 .OfType<JObject>().ToList();
 
-            // Only ports that report port_poe become port devices. xa receives the highest port
+            // Only ports that report port_poe become port devices. setPortCounts receives the highest port
             // index and the highest PoE port index, with 0 when there are none.
             List<JObject> poePorts = ports
                 .Where(p => UnifiJson.getBool(p, "port_poe", false)).ToList();
 
-            device.xa(
+            device.setPortCounts(
                 ports.Select(p => UnifiJson.getInt(p, "port_idx", 0))
                     .DefaultIfEmpty(0).Max(),
                 poePorts.Select(p => UnifiJson.getInt(p, "port_idx", 0))
@@ -813,9 +813,9 @@ namespace SOLNOTEC.Devices
             {
                 int index = UnifiJson.getInt(o, "index", 0);
 
-                // Outlets are created only for entries that cuh accepts and that have a positive
+                // Outlets are created only for entries that readPowerEnabled accepts and that have a positive
                 // index.
-                if ((index > 0) && UnifiOutlet.cuh(o))
+                if ((index > 0) && UnifiOutlet.readPowerEnabled(o))
                 {
                     applyOutlet(device, index, o);
                 }
@@ -893,15 +893,15 @@ namespace SOLNOTEC.Devices
             // its first update and onAdd. This way a new port already reports its client.
             if (isNew)
             {
-                parent.xa(port);
+                parent.addPort(port);
             }
 
             if (isNew)
             {
-                port.cuj(associationWinner(key));
+                port.setConnected(associationWinner(key));
             }
 
-            bool updated = fromApiKey ? port.ya(p) : port.cuk(p);
+            bool updated = fromApiKey ? port.updateFromUplink(p) : port.updateFromPortTable(p);
 
             if (isNew)
             {
@@ -942,7 +942,7 @@ namespace SOLNOTEC.Devices
                 }
             }
 
-            bool updated = outlet.cug(p);
+            bool updated = outlet.update(p);
 
             if (isNew)
             {
@@ -1050,8 +1050,8 @@ namespace SOLNOTEC.Devices
             }
 
             UnifiDevice device = port.Device;
-            // Turning power on restores the port's own mode from cul() rather than a fixed value.
-            string proposedState = on ? port.cul() : "off";
+            // Turning power on restores the port's own mode from poeOnMode() rather than a fixed value.
+            string proposedState = on ? port.poeOnMode() : "off";
 
             // Port or outlet overrides are changed under a lock on the device. Changes to the same
             // device are serialised, so one cannot overwrite another.
@@ -1105,7 +1105,7 @@ namespace SOLNOTEC.Devices
                 device.Raw["port_overrides"] = ports;
             }
 
-            port.yb(on);
+            port.setPoweredOn(on);
             this.onUpdate?.Invoke(port);
 
             return true;
@@ -1167,7 +1167,7 @@ namespace SOLNOTEC.Devices
                 device.Raw["outlet_overrides"] = outlets;
             }
 
-            outlet.xo(on);
+            outlet.setPowerState(on);
             this.onUpdate?.Invoke(outlet);
 
             return true;
@@ -1771,7 +1771,7 @@ namespace SOLNOTEC.Devices
                         applyDevice(data);
                         break;
 
-                    case "device:cfgversion":
+                    case "events":
                         applyEvent(data);
                         break;
                     }
@@ -1831,13 +1831,13 @@ namespace SOLNOTEC.Devices
 
                 if (client != null)
                 {
-                    applyClient(client, isNew, client.wh());
+                    applyClient(client, isNew, client.markConnected());
                     return;
                 }
             }
             else if (DisconnectEvents.Contains(key))
             {
-                getClient(mac)?.cud();
+                getClient(mac)?.markAway();
 
                 // A wired station leaving drops its port association.
                 if ((key == "EVT_LU_Disconnected") || (key == "EVT_LG_Disconnected"))
@@ -1851,7 +1851,7 @@ namespace SOLNOTEC.Devices
             else if (BlockEvents.Contains(key) || UnblockEvents.Contains(key))
             {
                 UnifiClient client = getClient(mac);
-                if ((client != null) && client.cub(BlockEvents.Contains(key)))
+                if ((client != null) && client.updateBlocked(BlockEvents.Contains(key)))
                 {
                     applyClient(client, false, true);
                 }
@@ -2001,7 +2001,7 @@ namespace SOLNOTEC.Devices
                 }
             }
 
-            if (port.cuj(associationWinner(portKey)))
+            if (port.setConnected(associationWinner(portKey)))
             {
                 notifyUpdate(port);
             }
@@ -2116,8 +2116,8 @@ namespace SOLNOTEC.Devices
 
                 if (client != null)
                 {
-                    bool updated = client.wi(c);
-                    updated |= client.wh();
+                    bool updated = client.updateFromIntegration(c);
+                    updated |= client.markConnected();
                     applyClient(client, isNew, updated);
                 }
             }
@@ -2141,7 +2141,7 @@ namespace SOLNOTEC.Devices
                 return;
             }
 
-            bool updated = device.xb(d);
+            bool updated = device.updateFromIntegration(d);
 
             if (isNew)
             {
@@ -2187,7 +2187,7 @@ namespace SOLNOTEC.Devices
             List<JObject> poePorts = ports
                 .Where(p => UnifiJson.has(p, "poe")).ToList();
 
-            device.xa(
+            device.setPortCounts(
                 ports.Select(p => UnifiJson.getInt(p, "idx", 0))
                     .DefaultIfEmpty(0).Max(),
                 poePorts.Select(p => UnifiJson.getInt(p, "idx", 0))

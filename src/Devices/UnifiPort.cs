@@ -235,13 +235,13 @@ namespace SOLNOTEC.Devices
     public override void setClose()
     {
       onConsole?.Invoke(string.Format("Client.setClose {0}.{1} poweringOff ...", Device.MAC, Index));
-      Device.Owner.uf(this, true);
+      Device.Owner.setPortPower(this, true);
     }
 
     public override void setOpen()
     {
       onConsole?.Invoke(string.Format("Client.setOpen {0}.{1} poweringOn ...", Device.MAC, Index));
-      Device.Owner.uf(this, false);
+      Device.Owner.setPortPower(this, false);
     }
 
     /// <summary>
@@ -267,7 +267,7 @@ namespace SOLNOTEC.Devices
     public bool setCycle()
     {
       onConsole?.Invoke(string.Format("Client.setCycle {0}.{1} cyclingPower ...", Device.MAC, Index));
-      return Device.Owner.uf(this);
+      return Device.Owner.powerCyclePort(this);
     }
   }
 }

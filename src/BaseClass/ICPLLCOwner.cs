@@ -1,0 +1,10 @@
+namespace SOLNOTEC.BaseClass
+{
+	/// <summary>
+	/// The owner of SDK devices and lists.
+	/// </summary>
+	public interface ICPLLCOwner
+	{
+		string Name { get; }
+	}
+}
