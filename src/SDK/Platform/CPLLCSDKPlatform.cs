@@ -144,7 +144,8 @@ namespace SOLNOTEC.SDK.Platform
 		}
 
 		/// <summary>
-		/// Stores the values of a step, marking those this apply changed.
+		/// Stores the values of a step, marking those this apply changed. The errors are handed back by
+		/// <see cref="handleApplyConfigurationItemsReturn"/>, so this returns null.
 		/// </summary>
 		protected virtual ConfigurationItemErrors ApplyConfigurationItems(DataDrivenConfigurationController.ApplyConfigurationAction action, string stepId, IDictionary<string, DriverEntityValue?> values)
 		{
@@ -172,7 +173,7 @@ namespace SOLNOTEC.SDK.Platform
 				}
 			}
 
-			return handleApplyConfigurationItemsReturn();
+			return null;
 		}
 
 		/// <summary>
