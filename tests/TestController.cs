@@ -60,7 +60,7 @@ internal static class TestController
         }
     }
 
-    public static bool WaitFor(Func<bool> condition, int seconds = 10)
+    public static bool WaitFor(Func<bool> condition, double seconds = 10)
     {
         Stopwatch watch = Stopwatch.StartNew();
 
