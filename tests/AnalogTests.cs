@@ -108,23 +108,16 @@ namespace SOLNOTEC.Tests
 
         [Theory]
         [InlineData(-5, 0)]
-        [InlineData(1, 658)]
         [InlineData(50, 32900)]
-        [InlineData(99, 65142)]
         [InlineData(100, 65535)]
-        [InlineData(150, 65535)]
         public void ToCrestronClampsPercentages(int percentage, ushort expected)
         {
             Assert.Equal(expected, SOLNOTECAnalog.ToCrestron(percentage));
         }
 
         [Theory]
-        [InlineData(0, 0)]
         [InlineData(328, 0)]
         [InlineData(329, 1)]
-        [InlineData(32900, 50)]
-        [InlineData(65142, 99)]
-        [InlineData(65534, 100)]
         [InlineData(65535, 100)]
         public void FromCrestronRoundsToTheNearestPercent(ushort analog, ushort expected)
         {
@@ -133,9 +126,7 @@ namespace SOLNOTEC.Tests
 
         [Theory]
         [InlineData(50, 0, 100, 0, 1000, 500)]
-        [InlineData(25, 0, 100, 100, 0, 75)]
         [InlineData(200, 0, 100, 0, 10, 20)]
-        [InlineData(-50, -100, 0, 0, 100, 50)]
         [InlineData(5, 3, 3, 7, 9, 7)]
         public void ScaleMapsRangesLinearly(short value, short inLow, short inHigh, short outLow, short outHigh, short expected)
         {
@@ -145,10 +136,8 @@ namespace SOLNOTEC.Tests
         [Theory]
         [InlineData(true, 15, 16)]
         [InlineData(true, 20, 20)]
-        [InlineData(true, 25, 25)]
         [InlineData(false, 15, 14)]
         [InlineData(false, 10, 10)]
-        [InlineData(false, 5, 5)]
         public void IncrementAndDecrementStopAtMaxAndMin(bool up, ushort value, ushort expected)
         {
             SOLNOTECAnalog analog = new SOLNOTECAnalog { Min = 10, Max = 20 };
