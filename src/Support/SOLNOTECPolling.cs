@@ -11,7 +11,7 @@ namespace SOLNOTEC.Support
 		/// <summary>
 		/// The wait before the next poll after <see cref="Failed"/>, in seconds.
 		/// </summary>
-		public const int retrySeconds = 5;
+		private const int retrySeconds = 5;
 
 		/// <summary>
 		/// The method to invoke on every poll.
