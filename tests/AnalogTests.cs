@@ -23,6 +23,19 @@ namespace SOLNOTEC.Tests
                 ushort held = analog.uShortValue;
                 Thread.Sleep(60);
                 Assert.Equal(held, analog.uShortValue);
+                Assert.Equal(held, seen[seen.Count - 1]);
+            }
+        }
+
+        [Fact]
+        public void RaiseRepeatsAtTheIncrementRateAfterTheStartDelay()
+        {
+            using (SOLNOTECAnalog analog = new SOLNOTECAnalog { startTimer = 1, incrementTimer = 10000 })
+            {
+                analog.Raise(true);
+                Assert.True(TestController.WaitFor(() => analog.uShortValue == 2));
+                Thread.Sleep(200);
+                Assert.Equal(2, analog.uShortValue);
             }
         }
 
@@ -65,12 +78,15 @@ namespace SOLNOTEC.Tests
             using (SOLNOTECAnalog up = new SOLNOTECAnalog())
             using (SOLNOTECAnalog down = new SOLNOTECAnalog { uShortValue = 1000 })
             {
+                List<ushort> seen = new List<ushort>();
+                up.onAnalog += seen.Add;
                 up.Ramp(100);
                 down.Ramp(7);
                 Assert.True(TestController.WaitFor(() => up.uShortValue == 100 && down.uShortValue == 7));
                 Thread.Sleep(200);
                 Assert.Equal(100, up.uShortValue);
                 Assert.Equal(7, down.uShortValue);
+                Assert.Equal(100, seen[seen.Count - 1]);
             }
         }
 

@@ -380,14 +380,14 @@ namespace SOLNOTEC.Support
 									: target;
 							}
 
-							// The timer updates the value without checkForChanges, so listeners
-							// are not told of each ramp step here.
 							valueUpdate(value);
 
 							if (value == target)
 							{
 								internalTimer?.Stop();
 							}
+
+							checkForChanges();
 						}
 					};
 
@@ -543,8 +543,12 @@ namespace SOLNOTEC.Support
 						{
 							if (incrementAnalog(raise))
 							{
+								internalTimer.Interval = Math.Max((int)incrementTimer, 1);
+
 								internalTimer.Start();
 							}
+
+							checkForChanges();
 						}
 					};
 
