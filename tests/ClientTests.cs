@@ -312,8 +312,8 @@ public class ClientTests
 
         using SOLNOTECUnifiNetwork site = Login(controller);
 
-        Assert.Equal(Phone, port(site, Office, 1).Connected);
-        Assert.Equal(Pdu, port(site, Office, 2).Connected);
+        Assert.Equal("Desk Phone", port(site, Office, 1).Connected);
+        Assert.Equal("Rack PDU", port(site, Office, 2).Connected);
         Assert.True(WaitFor(() => site.isOnline));
 
         controller.Push("events", new JArray(new JObject { ["key"] = "EVT_LU_Disconnected", ["user"] = Phone }));

@@ -86,7 +86,7 @@ public class PlatformTests
 
         Assert.Equal(2, host.Platform.pairedDevices.Count);
         Assert.Equal(4, office.Count);
-        Assert.Equal(new[] { "aa:bb:cc:00:00:01", "aa:bb:cc:00:00:02", "", "" }, Enumerable.Range(0, 4).Select(office.getDeviceName));
+        Assert.Equal(new[] { "Desk Phone", "printer", "", "" }, Enumerable.Range(0, 4).Select(office.getDeviceName));
         Assert.Equal(new[] { "Camera", "" }, Enumerable.Range(0, 2).Select(lobby.getDeviceName));
         Assert.Equal(3, ((UnifiPort)office.getRelay(2)).Index);
         Assert.Equal("1,2", (string)JObject.Parse(File.ReadAllText(Saved + Office + ".json"))["PortName"]);
@@ -168,7 +168,7 @@ public class PlatformTests
         CPLLCSDKPairedListRelays office = second.Linked(controller, Office);
 
         Assert.False(office.getRelay(0).isOn);
-        Assert.Equal("aa:bb:cc:00:00:01", office.getDeviceName(0));
+        Assert.Equal("Desk Phone", office.getDeviceName(0));
         Assert.Equal("1,2", (string)JObject.Parse(File.ReadAllText(Saved + Office + ".json"))["PortName"]);
     }
 

@@ -1979,7 +1979,7 @@ namespace SOLNOTEC.Devices
                     .Where(a => a.Value.PortKey == portKey)
                     .OrderByDescending(a => a.Value.Rank)
                     .ThenBy(a => a.Key, StringComparer.Ordinal)
-                    .Select(a => a.Key)
+                    .Select(a => a.Value.Name)
                     .FirstOrDefault() ?? string.Empty;
             }
         }
