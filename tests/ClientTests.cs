@@ -263,8 +263,10 @@ public class ClientTests
         Assert.True(office.restart(true));
         Assert.Equal("hard", (string)Find(controller, "devices", Office)["last_reboot_type"]);
 
+        Assert.True(WaitFor(() => site.isOnline));
         Assert.True(office.locate(true));
         Assert.True((bool)Find(controller, "devices", Office)["locating"]);
+        Assert.True(WaitFor(() => office.isLocating));
     }
 
     [Fact]

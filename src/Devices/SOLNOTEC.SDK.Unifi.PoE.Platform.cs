@@ -486,8 +486,8 @@ namespace SOLNOTEC.Devices {
             isAvailable = stateCode == 1;
             setUpgradable(UnifiJson.getBool(Raw, "upgradable", false));
             // Locate support depends only on whether the key is present, whatever its value.
-            setHasLocate(UnifiJson.has(Raw, "update_progress"));
-            setLocating(UnifiJson.getBool(Raw, "update_progress", false));
+            setHasLocate(UnifiJson.has(Raw, "locating"));
+            setLocating(UnifiJson.getBool(Raw, "locating", false));
             setUptime(UnifiJson.getLong(Raw, "uptime", 0));
             return hasChanged(before);
         }
