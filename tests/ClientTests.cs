@@ -222,10 +222,17 @@ public class ClientTests
         access.setOpen();
         Assert.False(access.isOn);
         Assert.True((bool)Find(controller, "clients", Phone)["blocked"]);
+        site.Refresh();
+        Assert.False(access.isOn);
 
         access.setToggle();
         Assert.True(access.isOn);
         Assert.False((bool)Find(controller, "clients", Phone)["blocked"]);
+
+        Assert.True(WaitFor(() => site.isOnline));
+        controller.Push("sta:sync", new JArray(new JObject { ["mac"] = Phone, ["ip"] = "192.168.1.60" }));
+        Assert.True(WaitFor(() => access.Client.Ip == "192.168.1.60"));
+        Assert.True(access.isOn);
 
         Assert.True(access.Client.reconnect());
         Assert.Equal(1, (int)Find(controller, "clients", Phone)["kicks"]);

@@ -162,7 +162,7 @@ namespace SOLNOTEC.Devices {
                 setSwitchPort(UnifiJson.getInt(Raw, "sw_port", 0));
                 // Blocked is changed only when the key is present, so a message without it leaves
                 // the last known block state alone.
-                if (UnifiJson.has(Raw, "blocked")) changed |= updateBlocked(UnifiJson.getBool(Raw, "blocked", false));
+                if (UnifiJson.has(update, "blocked")) changed |= updateBlocked(UnifiJson.getBool(update, "blocked", false));
                 return changed;
             }
         }
