@@ -19,9 +19,6 @@ namespace SOLNOTEC.SDK.Extension
         /// <param name="number">The number of items.</param>
         public CPLLCSDKExtensionUIButtonList(ICPLLCOwner parent, string coverType, int id, string item, int number)
         {
-            Parent = parent;
-            CoverType = coverType;
-            Id = id;
             items = new string[number];
 
             for (int i = 0; i < number; i++)
@@ -29,11 +26,5 @@ namespace SOLNOTEC.SDK.Extension
                 items[i] = item + " " + (i + 1);
             }
         }
-
-        public ICPLLCOwner Parent { get; }
-
-        public string CoverType { get; }
-
-        public int Id { get; }
     }
 }
