@@ -1730,7 +1730,7 @@ namespace SOLNOTEC.Devices
             // stale - close so the reconnect path fires immediately.
             if ((mWS != null) && !mWS.Connected &&
                 (message != null) &&
-                (message.Contains("4") || message.Contains("401")))
+                message.Contains("401"))
             {
                 mWS.Close(false);
             }
