@@ -234,13 +234,13 @@ namespace SOLNOTEC.Devices
 
     public override void setClose()
     {
-      onConsole?.Invoke(string.Format("Client.setClose {0}.{1} poweringOff ...", Device.MAC, Index));
+      onConsole?.Invoke(string.Format("Client.setClose {0}.{1} poweringOn ...", Device.MAC, Index));
       Device.Owner.setPortPower(this, true);
     }
 
     public override void setOpen()
     {
-      onConsole?.Invoke(string.Format("Client.setOpen {0}.{1} poweringOn ...", Device.MAC, Index));
+      onConsole?.Invoke(string.Format("Client.setOpen {0}.{1} poweringOff ...", Device.MAC, Index));
       Device.Owner.setPortPower(this, false);
     }
 
