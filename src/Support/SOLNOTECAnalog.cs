@@ -353,42 +353,44 @@ namespace SOLNOTEC.Support
 
 					internalTimer.Elapsed += (sender, e) =>
 					{
-						if (firstCancel != this.cancel)
+						lock (this.lockObject)
 						{
-							internalTimer.Stop();
-
-							internalTimer.Dispose();
-
-							internalTimer = null;
-						}
-						else
-						{
-							ushort value = this.analogValue;
-
-							if (up)
+							if (firstCancel != this.cancel)
 							{
-								// Compared in int, so stepping up cannot pass target or wrap past
-								// 65535; the last step lands exactly on target.
-								value = value < target - increment
-									? (ushort)(value + increment)
-									: target;
+								// cancelExisting let go of this timer already; the field may hold a newer one.
+								((Timer)sender).Stop();
+
+								((Timer)sender).Dispose();
 							}
 							else
 							{
-								value = value > target + increment
-									? (ushort)(value - increment)
-									: target;
+								ushort value = this.analogValue;
+
+								if (up)
+								{
+									// Compared in int, so stepping up cannot pass target or wrap past
+									// 65535; the last step lands exactly on target.
+									value = value < target - increment
+										? (ushort)(value + increment)
+										: target;
+								}
+								else
+								{
+									value = value > target + increment
+										? (ushort)(value - increment)
+										: target;
+								}
+
+								valueUpdate(value);
+
+								if (value == target)
+								{
+									internalTimer?.Stop();
+								}
 							}
-
-							valueUpdate(value);
-
-							if (value == target)
-							{
-								internalTimer?.Stop();
-							}
-
-							checkForChanges();
 						}
+
+						checkForChanges();
 					};
 
 					internalTimer.Start();
@@ -531,25 +533,26 @@ namespace SOLNOTEC.Support
 
 					internalTimer.Elapsed += (sender, e) =>
 					{
-						if (firstCancel != this.cancel)
+						lock (this.lockObject)
 						{
-							// The stopped-generation timer is one-shot, so disposing without Stop
-							// is enough.
-							internalTimer.Dispose();
-
-							internalTimer = null;
-						}
-						else
-						{
-							if (incrementAnalog(raise))
+							if (firstCancel != this.cancel)
 							{
-								internalTimer.Interval = Math.Max((int)incrementTimer, 1);
-
-								internalTimer.Start();
+								// The stopped-generation timer is one-shot, so disposing without Stop
+								// is enough; the field may already hold a newer timer.
+								((Timer)sender).Dispose();
 							}
+							else
+							{
+								if (incrementAnalog(raise))
+								{
+									internalTimer.Interval = Math.Max((int)incrementTimer, 1);
 
-							checkForChanges();
+									internalTimer.Start();
+								}
+							}
 						}
+
+						checkForChanges();
 					};
 
 					internalTimer.Start();
