@@ -27,7 +27,7 @@ namespace SOLNOTEC.Support
 		/// <summary>
 		/// Crestron facing analog value representing 99 percent.
 		/// </summary>
-		public const ushort Crestron99Percent = 99 * 658;
+		public const ushort Crestron99Percent = 99 * Crestron1Percent;
 
 		/// <summary>
 		/// Crestron facing analog value representing 100 percent.
@@ -324,20 +324,20 @@ namespace SOLNOTEC.Support
 				{
 					// Step interval spreads the whole change over about 2 seconds, e.g. 0 to 20
 					// gives 100 ms per step.
-					double miliseconds = 2000.0 / Math.Abs(target - current);
+					double milliseconds = 2000.0 / Math.Abs(target - current);
 
 					int increment = 1;
 
 					// Example: 0 to 100 gives 20 ms, so increment becomes round(7.5)+1 = 9 every
 					// 150 ms.
-					if (miliseconds < 150)
+					if (milliseconds < 150)
 					{
 						// A timer interval below 150 milliseconds is potentially unstable,
 						// so use a larger step per tick instead.
 
-						increment = (int)Math.Round(150 / miliseconds) + 1;
+						increment = (int)Math.Round(150 / milliseconds) + 1;
 
-						miliseconds = 150;
+						milliseconds = 150;
 					}
 
 					bool up = target > current;
@@ -346,7 +346,7 @@ namespace SOLNOTEC.Support
 					// this timer stops itself.
 					int firstCancel = cancel;
 
-					internalTimer = new Timer(miliseconds)
+					internalTimer = new Timer(milliseconds)
 					{
 						AutoReset = true
 					};
@@ -422,16 +422,16 @@ namespace SOLNOTEC.Support
 		{
 			if (percentage <= 0)
 			{
-				return (ushort)0;
+				return Crestron0Percent;
 			}
 
 			if (percentage >= 100)
 			{
 				// Percentages are clamped; 99 maps to 65142, and only 100 or more reaches 65535.
-				return (ushort)65535;
+				return Crestron100Percent;
 			}
 
-			return (ushort)(percentage * 658);
+			return (ushort)(percentage * Crestron1Percent);
 		}
 
 		/// <summary>
@@ -443,14 +443,14 @@ namespace SOLNOTEC.Support
 		/// <returns>An analog percentage as a ushort.</returns>
 		public static ushort FromCrestron(ushort percentage)
 		{
-			if (percentage == 65535)
+			if (percentage == Crestron100Percent)
 			{
-				return (ushort)100;
+				return 100;
 			}
 
 			// Rounds to the nearest percent, e.g. 32900/658 = 50.0 gives 50; 65535 is
 			// special-cased so it gives 100 rather than 100 by rounding chance.
-			return (ushort)(percentage / 658.0f +
+			return (ushort)((float)percentage / Crestron1Percent +
 				0.5f);
 		}
 
@@ -519,14 +519,12 @@ namespace SOLNOTEC.Support
 
 				// The first step happens at once; the timer is only created when there is room
 				// left to move.
-				bool routeValue = incrementAnalog(raise);
-
-				if (routeValue)
+				if (incrementAnalog(raise))
 				{
 					int firstCancel = cancel;
 
 					// The start delay is at least 1 ms because a Timer interval of 0 is rejected.
-					internalTimer = new Timer((double)Math.Max((int)startTimer, 1))
+					internalTimer = new Timer(Math.Max((int)startTimer, 1))
 					{
 						AutoReset = false
 					};
