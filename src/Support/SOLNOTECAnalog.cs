@@ -80,19 +80,19 @@ namespace SOLNOTEC.Support
 		private int cancel;
 
 		/// <summary>
-		/// The current value of our uShortValue field to help guarantee we don't miss a value read in a Thread intensive environment.
+		/// The number of value changes already handed to onAnalogChanged, to help guarantee we don't miss a value read in a Thread intensive environment.
 		/// </summary>
-		private int currentThreadValue;
+		private int dispatchedCount;
 
 		/// <summary>
-		/// The previous value of our uShortValue field to help guarantee we don't miss a value read in a Thread intensive environment.
+		/// The number of changes to our uShortValue field to help guarantee we don't miss a value read in a Thread intensive environment.
 		/// </summary>
-		private int previousThreadValue;
+		private int changeCount;
 
 		/// <summary>
 		/// Our field to guard the onAnalogChanged event from being invoked at the same time per SOLNOTECAnalog object and avoids multiple calls.
 		/// </summary>
-		private int threadValueEvent;
+		private int dispatching;
 
 		/// <summary>
 		/// The current analog value.
@@ -437,20 +437,20 @@ namespace SOLNOTEC.Support
 		/// <summary>
 		/// Convert a analog value to a percentage.
 		/// </summary>
-		/// <param name="percentage">
+		/// <param name="analog">
 		/// Converts a 0 to 65535 analog into a percentage, 0 to 100.
 		/// </param>
 		/// <returns>An analog percentage as a ushort.</returns>
-		public static ushort FromCrestron(ushort percentage)
+		public static ushort FromCrestron(ushort analog)
 		{
-			if (percentage == Crestron100Percent)
+			if (analog == Crestron100Percent)
 			{
 				return 100;
 			}
 
 			// Rounds to the nearest percent, e.g. 32900/658 = 50.0 gives 50; 65535 is
 			// special-cased so it gives 100 rather than 100 by rounding chance.
-			return (ushort)((float)percentage / Crestron1Percent +
+			return (ushort)((float)analog / Crestron1Percent +
 				0.5f);
 		}
 
@@ -480,31 +480,31 @@ namespace SOLNOTEC.Support
 		/// <summary>
 		/// Convert an Crestron row 0 to 65535 analog value and increment it within the constructed Min and Max values.
 		/// </summary>
-		/// <param name="percentage">0 to 65535 analog value.</param>
+		/// <param name="analog">0 to 65535 analog value.</param>
 		/// <returns>Current value incremented within the Min-Max ordinal range.</returns>
-		public ushort IncrementCrestron(ushort percentage)
+		public ushort IncrementCrestron(ushort analog)
 		{
-			if (percentage < Max)
+			if (analog < Max)
 			{
-				++percentage;
+				++analog;
 			}
 
-			return percentage;
+			return analog;
 		}
 
 		/// <summary>
 		/// Convert an Crestron row 0 to 65535 analog value and decrement it within the constructed Min and Max values
 		/// </summary>
-		/// <param name="percentage">0 to 65535 analog value.</param>
+		/// <param name="analog">0 to 65535 analog value.</param>
 		/// <returns>Current value decremented within the Min-Max ordinal range.</returns>
-		public ushort DecrementCrestron(ushort percentage)
+		public ushort DecrementCrestron(ushort analog)
 		{
-			if (percentage > Min)
+			if (analog > Min)
 			{
-				--percentage;
+				--analog;
 			}
 
-			return percentage;
+			return analog;
 		}
 
 		/// <summary>
@@ -600,7 +600,7 @@ namespace SOLNOTEC.Support
 
 			// Counts changes so checkForChanges can tell a new value has arrived even when the
 			// value itself repeats.
-			++previousThreadValue;
+			++changeCount;
 		}
 
 		/// <summary>
@@ -631,7 +631,7 @@ namespace SOLNOTEC.Support
 			{
 				// Only one thread dispatches at a time; others return and rely on the active
 				// dispatcher catching up.
-				if (System.Threading.Interlocked.CompareExchange(ref threadValueEvent, 1, 0) != 0)
+				if (System.Threading.Interlocked.CompareExchange(ref dispatching, 1, 0) != 0)
 				{
 					return; // another thread has control to invoke onAnalogChanged
 				}
@@ -644,14 +644,14 @@ namespace SOLNOTEC.Support
 
 						lock (this.lockObject)
 						{
-							if (previousThreadValue == currentThreadValue)
+							if (changeCount == dispatchedCount)
 							{
 								break; // caught up with all the changes.
 							}
 
 							// Only the latest value is sent; several quick changes can collapse
 							// into one callback.
-							currentThreadValue = previousThreadValue;
+							dispatchedCount = changeCount;
 
 							dispatchValue = analogValue;
 						}
@@ -668,8 +668,8 @@ namespace SOLNOTEC.Support
 				}
 				finally
 				{
-					// Releases the threadValueEvent lock.
-					System.Threading.Volatile.Write(ref threadValueEvent, 0);
+					// Releases the dispatching flag.
+					System.Threading.Volatile.Write(ref dispatching, 0);
 				}
 
 				// Exit this while condition; all other counts are in line.
@@ -677,7 +677,7 @@ namespace SOLNOTEC.Support
 				{
 					// Rechecked after releasing the flag because a change made just before release
 					// would otherwise have no dispatcher.
-					if (previousThreadValue == currentThreadValue)
+					if (changeCount == dispatchedCount)
 					{
 						break;
 					}
