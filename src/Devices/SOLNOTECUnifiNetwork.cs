@@ -136,8 +136,8 @@ namespace SOLNOTEC.Devices
 
         #region Devices
 
-        private readonly object mhwLogin = new object();
-        private readonly object mhwStore = new object();
+        private readonly object mLoginLock = new object();
+        private readonly object mStoreLock = new object();
 
         // Keyed by normalised MAC. mClients holds the generic client devices;
         // mClientAccess holds the paired access devices created on request.
@@ -215,7 +215,7 @@ namespace SOLNOTEC.Devices
         {
             get
             {
-                lock (mhwStore)
+                lock (mStoreLock)
                 {
                     return mDevices.Values.ToList();
                 }
@@ -229,7 +229,7 @@ namespace SOLNOTEC.Devices
         {
             get
             {
-                lock (mhwStore)
+                lock (mStoreLock)
                 {
                     return mClients.Values.ToList();
                 }
@@ -243,7 +243,7 @@ namespace SOLNOTEC.Devices
         {
             get
             {
-                lock (mhwStore)
+                lock (mStoreLock)
                 {
                     return mPorts.Values.ToList();
                 }
@@ -257,7 +257,7 @@ namespace SOLNOTEC.Devices
         {
             get
             {
-                lock (mhwStore)
+                lock (mStoreLock)
                 {
                     return mOutlets.Values.ToList();
                 }
@@ -270,7 +270,7 @@ namespace SOLNOTEC.Devices
         public UnifiDevice getDevice(string mac)
         {
             onConsole?.Invoke("getDevice mac:" + mac);
-            lock (mhwStore)
+            lock (mStoreLock)
             {
                 UnifiDevice d;
                 return mDevices.TryGetValue(UnifiJson.mac(mac), out d) ? d : null;
@@ -283,7 +283,7 @@ namespace SOLNOTEC.Devices
         public UnifiClient getClient(string mac)
         {
             onConsole?.Invoke("getClient mac:" + mac);
-            lock (mhwStore)
+            lock (mStoreLock)
             {
                 UnifiClient c;
                 return mClients.TryGetValue(UnifiJson.mac(mac), out c) ? c : null;
@@ -455,7 +455,7 @@ namespace SOLNOTEC.Devices
 
             // Cached devices are kept across unlink; only each client's state is reset with cancelAwayTimer,
             // and the API-key fetch tracking is cleared.
-            lock (mhwStore)
+            lock (mStoreLock)
             {
                 foreach (UnifiClient client in mClients.Values)
                 {
@@ -475,7 +475,7 @@ namespace SOLNOTEC.Devices
         /// </summary>
         private List<SOLNOTECBaseDevice> snapshotChildren()
         {
-            lock (mhwStore)
+            lock (mStoreLock)
             {
                 List<SOLNOTECBaseDevice> children =
                     new List<SOLNOTECBaseDevice>();
@@ -541,7 +541,7 @@ namespace SOLNOTEC.Devices
 
             UnifiClientAccess access;
 
-            lock (mhwStore)
+            lock (mStoreLock)
             {
                 if (mClientAccess.TryGetValue(client.MAC, out access))
                 {
@@ -573,7 +573,7 @@ namespace SOLNOTEC.Devices
                 return null;
             }
 
-            lock (mhwStore)
+            lock (mStoreLock)
             {
                 UnifiClient existing;
                 if (mClients.TryGetValue(normal, out existing))
@@ -678,7 +678,7 @@ namespace SOLNOTEC.Devices
 
             // The paired access device follows its client; look it up under
             // the store lock since the poll thread touches it too.
-            lock (mhwStore)
+            lock (mStoreLock)
             {
                 // If the client has no paired access device, there is nothing more to do.
                 if (!mClientAccess.TryGetValue(client.MAC, out access))
@@ -833,7 +833,7 @@ namespace SOLNOTEC.Devices
                 return null;
             }
 
-            lock (mhwStore)
+            lock (mStoreLock)
             {
                 UnifiDevice existing;
                 if (mDevices.TryGetValue(normal, out existing))
@@ -873,7 +873,7 @@ namespace SOLNOTEC.Devices
                 CultureInfo.InvariantCulture,
                 "{0}/{1}", parent.MAC, index);
 
-            lock (mhwStore)
+            lock (mStoreLock)
             {
                 if (!mPorts.TryGetValue(key, out port))
                 {
@@ -929,7 +929,7 @@ namespace SOLNOTEC.Devices
                 CultureInfo.InvariantCulture,
                 "{0}/{1}", parent.MAC, index);
 
-            lock (mhwStore)
+            lock (mStoreLock)
             {
                 if (!mOutlets.TryGetValue(key, out outlet))
                 {
@@ -1229,7 +1229,7 @@ namespace SOLNOTEC.Devices
 
             int status;
 
-            lock (mhwLogin)
+            lock (mLoginLock)
             {
                 mhttp.ClearCookies();
                 // The CSRF header is blanked before the login attempt so a stale token from an
@@ -1241,7 +1241,7 @@ namespace SOLNOTEC.Devices
                 body.Add("password", mPassword);
                 body.Add("remember", true);
 
-                string data = body.ToString(Formatting.None, Array.Empty<JsonConverter>());
+                string data = body.ToString(Formatting.None);
                 string text = mhttp.postString("/api/auth/login", data, null, "application/json");
                 status = statusCode();
 
@@ -1317,7 +1317,7 @@ namespace SOLNOTEC.Devices
                     string.IsNullOrEmpty(csrf) ? "none" : "set"));
             }
 
-            // This runs outside mhwLogin so that a re-login triggered from send() also refreshes
+            // This runs outside mLoginLock so that a re-login triggered from send() also refreshes
             // the cookie and CSRF headers on an existing socket.
             updateSocketHeaders();
             return true;
@@ -1483,10 +1483,10 @@ namespace SOLNOTEC.Devices
             string sError;
             string text;
 
-            // Only the HTTP exchange and the status read are done under mhwLogin. mhttp.Response
+            // Only the HTTP exchange and the status read are done under mLoginLock. mhttp.Response
             // is shared, so another thread's request in between would make statusCode() describe
             // the wrong call.
-            lock (mhwLogin)
+            lock (mLoginLock)
             {
                 text = submit(method, path, body);
                 status = statusCode();
@@ -1544,7 +1544,7 @@ namespace SOLNOTEC.Devices
 
             string data =
                     (body ?? new JObject())
-                    .ToString(Newtonsoft.Json.Formatting.None, System.Array.Empty<JsonConverter>());
+                    .ToString(Formatting.None);
 
             // Any method other than GET or PUT is sent as a POST with a JSON body. An empty body
             // is sent as "{}".
@@ -1881,7 +1881,7 @@ namespace SOLNOTEC.Devices
             PortAssociation existing;
             string removed = null;
 
-            lock (mhwStore)
+            lock (mStoreLock)
             {
                 if (mAssociations.TryGetValue(normalMac, out existing))
                 {
@@ -1944,7 +1944,7 @@ namespace SOLNOTEC.Devices
             // association not seen for 61 seconds is dropped.
             DateTime threshold = DateTime.UtcNow.AddSeconds(-Math.Max(60, awaySeconds));
 
-            lock (mhwStore)
+            lock (mStoreLock)
             {
                 foreach (KeyValuePair<string, PortAssociation> kv in
                          mAssociations.Where(a => a.Value.LastVerified < threshold)
@@ -1973,7 +1973,7 @@ namespace SOLNOTEC.Devices
             // A higher rank wins: 3 for a device uplink, 2 for a client with a name, 1 for a
             // hostname only, 0 for a bare MAC. Ties go to the lowest MAC in ordinal order, so the
             // result does not depend on dictionary order.
-            lock (mhwStore)
+            lock (mStoreLock)
             {
                 return mAssociations
                     .Where(a => a.Value.PortKey == portKey)
@@ -1993,7 +1993,7 @@ namespace SOLNOTEC.Devices
 
             UnifiPort port;
 
-            lock (mhwStore)
+            lock (mStoreLock)
             {
                 if (!mPorts.TryGetValue(portKey, out port))
                 {
@@ -2154,7 +2154,7 @@ namespace SOLNOTEC.Devices
 
             bool needDetails;
 
-            lock (mhwStore)
+            lock (mStoreLock)
             {
                 // A device's details are fetched once. Devices found to have PoE ports are fetched
                 // again on every poll so that port state stays current.
@@ -2175,7 +2175,7 @@ namespace SOLNOTEC.Devices
 
             // The device is marked as fetched only after a successful response, so a failed fetch
             // is retried on the next poll.
-            lock (mhwStore)
+            lock (mStoreLock)
             {
                 mDetailsFetched.Add(device.MAC);
             }
@@ -2197,7 +2197,7 @@ namespace SOLNOTEC.Devices
             // again until unlink clears these sets.
             if (poePorts.Count > 0)
             {
-                lock (mhwStore)
+                lock (mStoreLock)
                 {
                     mPoeDevices.Add(device.MAC);
                 }
@@ -2217,7 +2217,7 @@ namespace SOLNOTEC.Devices
             int status;
             string text;
 
-            lock (mhwLogin)
+            lock (mLoginLock)
             {
                 text = mhttp.getString("/proxy/network/integration" + path, 1);
 
@@ -2277,12 +2277,12 @@ namespace SOLNOTEC.Devices
             int code;
             string text;
 
-            lock (mhwLogin)
+            lock (mLoginLock)
             {
                 text = mhttp.postString(
                     "/proxy/network/integration" + path,
-                    ((JToken)body ?? new JObject())
-                        .ToString(Newtonsoft.Json.Formatting.None, System.Array.Empty<JsonConverter>()),
+                    (body ?? new JObject())
+                        .ToString(Formatting.None),
                     null,
                     "application/json");
 
