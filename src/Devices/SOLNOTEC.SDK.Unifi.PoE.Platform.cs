@@ -8,7 +8,7 @@ using SOLNOTEC.BaseClass;
 using SOLNOTEC.Support;
 
 namespace SOLNOTEC.Devices {
-    public class UnifiClient : SOLNOTEC.BaseClass.SOLNOTECRelayDevice {
+    public class UnifiClient : SOLNOTECRelayDevice {
         private SOLNOTECUnifiNetwork owner;
         public SOLNOTECUnifiNetwork Owner {
             get {
@@ -238,7 +238,7 @@ namespace SOLNOTEC.Devices {
             setConnected(false);
             // The owner is notified here because this runs from the timer rather than from an
             // update call that returns a changed flag.
-            Owner.notifyUpdate((SOLNOTECBaseDevice)this);
+            Owner.notifyUpdate(this);
         }
         internal void setConnected(Boolean value) {
             if (value != isOn) onConsole?.Invoke(String.Format("[UnifiClient] {0} on={1}", MAC, value));
@@ -264,7 +264,7 @@ namespace SOLNOTEC.Devices {
             return Owner.reconnectClient(MAC);
         }
     }
-    public class UnifiClientAccess : SOLNOTEC.BaseClass.SOLNOTECRelayDevice {
+    public class UnifiClientAccess : SOLNOTECRelayDevice {
         private UnifiClient client;
         public UnifiClient Client {
             get {
@@ -330,7 +330,7 @@ namespace SOLNOTEC.Devices {
                 setClose();
         }
     }
-    public class UnifiDevice : SOLNOTEC.BaseClass.SOLNOTECButtonDevice {
+    public class UnifiDevice : SOLNOTECButtonDevice {
         private SOLNOTECUnifiNetwork owner;
         public SOLNOTECUnifiNetwork Owner {
             get {
@@ -639,7 +639,7 @@ namespace SOLNOTEC.Devices {
             return m;
         }
     }
-    public class UnifiOutlet : SOLNOTEC.BaseClass.SOLNOTECRelayDevice {
+    public class UnifiOutlet : SOLNOTECRelayDevice {
         private UnifiDevice device;
         public UnifiDevice Device {
             get {

@@ -195,27 +195,27 @@ namespace SOLNOTEC.Devices
     /// The state is always written, even when unchanged; only the console message depends on a real
     /// transition.
     /// </summary>
-    internal void setPoweredOn(bool b)
+    internal void setPoweredOn(bool on)
     {
-      if (b != isOn)
+      if (on != isOn)
       {
         onConsole?.Invoke(string.Format("Port: {0}.{1} (isPoweredOn = {2}).",
-          Device.MAC, Index, b));
+          Device.MAC, Index, on));
       }
-      isOn = b;
+      isOn = on;
       // On maps to opening and off maps to closing in the relay move state.
-      state = b ? SOLNOTECMoveState.opening : SOLNOTECMoveState.closing;
+      state = on ? SOLNOTECMoveState.opening : SOLNOTECMoveState.closing;
     }
 
     /// <summary>
     /// Null is treated as empty. Returns true only when the stored value actually changes.
     /// </summary>
-    internal bool setConnected(string b)
+    internal bool setConnected(string name)
     {
-      b = b ?? string.Empty;
-      if (b == Connected) return false;
-      onConsole?.Invoke(string.Format("SetConnected to {0}:{1} [{2}]", Device.MAC, Index, b));
-      setConnectedValue(b);
+      name = name ?? string.Empty;
+      if (name == Connected) return false;
+      onConsole?.Invoke(string.Format("SetConnected to {0}:{1} [{2}]", Device.MAC, Index, name));
+      setConnectedValue(name);
       return true;
     }
 
