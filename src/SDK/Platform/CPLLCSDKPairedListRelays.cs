@@ -46,7 +46,7 @@ namespace SOLNOTEC.SDK.Platform
 			Item = item;
 			relays = new SOLNOTECRelayDevice[number];
 			names = new string[number];
-			nd = new CPLLCSDKSavedSettings(owner.SdkName, device.ID, persist);
+			SavedSettings = new CPLLCSDKSavedSettings(owner.SdkName, device.ID, persist);
 		}
 
 		public SOLNOTECBaseDevice Device { get; }
@@ -66,7 +66,7 @@ namespace SOLNOTEC.SDK.Platform
 		/// <summary>
 		/// The device's saved settings.
 		/// </summary>
-		public CPLLCSDKSavedSettings nd { get; }
+		public CPLLCSDKSavedSettings SavedSettings { get; }
 
 		public void setRelay(int slot, SOLNOTECRelayDevice relay)
 		{

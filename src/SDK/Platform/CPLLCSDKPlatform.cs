@@ -253,7 +253,7 @@ namespace SOLNOTEC.SDK.Platform
 
 			resources?.onPaired?.Invoke(paired, category);
 
-			paired.nd.load();
+			paired.SavedSettings.load();
 			paired.onApplied?.Invoke(paired);
 		}
 

@@ -455,7 +455,7 @@ namespace SOLNOTEC.SDK.Unifi.PoE.Platform
 			try
 			{
 				// The saved value is a comma-separated list of powered port numbers, e.g. "1,3,8".
-				string store = relays.nd.getSaved<string>(@"PortName", string.Empty) ?? string.Empty;
+				string store = relays.SavedSettings.getSaved<string>(@"PortName", string.Empty) ?? string.Empty;
 
 				lock (poweredPortsPerSwitch)
 				{
@@ -613,14 +613,14 @@ namespace SOLNOTEC.SDK.Unifi.PoE.Platform
 
 				// Sorted so the same set always produces the same stored string, e.g. {8,1,3}
 				// becomes "1,3,8".
-				var checkOrder = from the in createHashSet(id) // create an accurate storage array
-								 orderby the
-								 select the;
+				var checkOrder = from port in createHashSet(id) // create an accurate storage array
+								 orderby port
+								 select port;
 
 				store = string.Join(",", checkOrder);
 			}
 
-			relays.nd.storeSaved(
+			relays.SavedSettings.storeSaved(
 				@"PortName",
 				store);
 		}
