@@ -564,7 +564,7 @@ namespace SOLNOTEC.Support
 		/// Increment or decrement the current analog value within Min to Max ordinal range.
 		/// </summary>
 		/// <param name="raise">Increment up or down through the Min to Max analog values.</param>
-		/// <returns>True if the analog value does not equal the preset Min or Max value respecitive to our rise value.</returns>
+		/// <returns>True if the analog value does not equal the preset Min or Max value respective to our rise value.</returns>
 		private bool incrementAnalog(bool raise)
 		{
 			ushort analog = analogValue;
@@ -591,7 +591,7 @@ namespace SOLNOTEC.Support
 		}
 
 		/// <summary>
-		/// Assigns analogValue value to be the new value passed in and incrememnt the changed counter.
+		/// Assigns analogValue value to be the new value passed in and increments the changed counter.
 		/// </summary>
 		/// <param name="value">The new analog value.</param>
 		private void valueUpdate(ushort value)
